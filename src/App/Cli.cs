@@ -167,27 +167,34 @@ internal static class Cli
         var converter = new Converter(settings, new WinPlatform(), password);
         var failures = 0;
         foreach (var input in inputs)
-        {
-            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-            Console.WriteLine($"> {Path.GetFileName(input)}");
-            try
-            {
-                var result = converter.Convert(input, message => Console.WriteLine($"   {message}"));
-                // Positive Reduction prints as a minus sign: 0.42 gives "-42%", -0.05 gives "+5%".
-                var percent = (int)Math.Round(result.Reduction * 100);
-                Console.WriteLine($"  OK {FileSize.Format(result.InputBytes)} -> {FileSize.Format(result.OutputBytes)}  " +
-                                  $"({(percent >= 0 ? "-" : "+")}{Math.Abs(percent)}%)  {stopwatch.Elapsed.TotalSeconds:0.0}s");
-                foreach (var output in result.Outputs)
-                    Console.WriteLine($"    {output}");
-                foreach (var note in result.Notes)
-                    Console.WriteLine($"    note: {note}");
-            }
-            catch (Exception ex) when (ex is ConversionException or IOException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
-            {
+            if (!Export(converter, input, Console.WriteLine))
                 failures++;
-                Console.WriteLine($"  FAILED {ex.Message}");
-            }
-        }
         return failures == 0 ? 0 : 1;
+    }
+
+    /// <summary>Converts one file and writes its result lines, as the command line and the window
+    /// show them; false when it failed.</summary>
+    internal static bool Export(Converter converter, string input, Action<string> write)
+    {
+        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        write($"> {Path.GetFileName(input)}");
+        try
+        {
+            var result = converter.Convert(input, message => write($"   {message}"));
+            // Positive Reduction prints as a minus sign: 0.42 gives "-42%", -0.05 gives "+5%".
+            var percent = (int)Math.Round(result.Reduction * 100);
+            write($"  OK {FileSize.Format(result.InputBytes)} -> {FileSize.Format(result.OutputBytes)}  " +
+                              $"({(percent >= 0 ? "-" : "+")}{Math.Abs(percent)}%)  {stopwatch.Elapsed.TotalSeconds:0.0}s");
+            foreach (var output in result.Outputs)
+                write($"    {output}");
+            foreach (var note in result.Notes)
+                write($"    note: {note}");
+            return true;
+        }
+        catch (Exception ex) when (ex is ConversionException or IOException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
+        {
+            write($"  FAILED {ex.Message}");
+            return false;
+        }
     }
 }

@@ -1,0 +1,197 @@
+using System.Globalization;
+using System.IO.Compression;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+
+namespace SlidePress.Core;
+
+public sealed class ConversionResult
+{
+    public long InputBytes { get; set; }
+    public long OutputBytes { get; set; }
+    public double Reduction => 1 - (double)OutputBytes / InputBytes;
+    public List<string> Outputs { get; } = [];
+    public List<string> Notes { get; } = [];
+}
+
+public sealed class Converter(ExportSettings settings, IPlatform platform, string password)
+{
+    internal static readonly string[] Presentations = [".ppt", ".pptx", ".pptm", ".pps", ".ppsx", ".odp"];
+    internal static readonly string[] Documents = [".doc", ".docx", ".docm", ".rtf", ".odt"];
+
+    public ConversionResult Convert(string input, Action<string> log)
+    {
+        var extension = Path.GetExtension(input).ToLowerInvariant();
+        bool presentation = Presentations.Contains(extension);
+        if (extension != ".pdf" && !presentation && !Documents.Contains(extension))
+            throw new ConversionException(Lang.T("Unsupported file type: %@", extension));
+        if (settings.Format == OutputFormat.Pptx && !presentation)
+            throw new ConversionException(Lang.T("PPTX output needs a presentation."));
+        var work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "slidepress-" + Guid.NewGuid().ToString("N"))).FullName;
+        var name = Path.Combine(work, Path.GetFileNameWithoutExtension(input) + settings.FileSuffix);
+        var result = new ConversionResult { InputBytes = new FileInfo(input).Length };
+        var made = new List<string>();
+        try
+        {
+            if (settings.Format == OutputFormat.Pptx)
+                platform.SavePresentation(input, AddTo(made, name + ".pptx"));
+            else
+            {
+                var source = input;
+                if (extension != ".pdf")
+                {
+                    log(Lang.T("Exporting with Office…"));
+                    source = Path.Combine(work, "office.pdf");
+                    // Grayscale is PowerPoint's own export; restoring would bring the colour back.
+                    bool gray = presentation && settings.Grayscale;
+                    platform.ExportPdf(input, source, gray);
+                    if (settings.RestoreOriginalImages && !gray) source = RestoreOriginals(input, source, work, result.Notes);
+                }
+                int count = int.Parse(Qpdf.Run(["--show-npages", source], work));
+                var pages = ParsePages(settings.PageRange, count);
+                if (settings.Format == OutputFormat.Pdf)
+                    CompressPdf(source, AddTo(made, name + ".pdf"), pages, work, result.Notes);
+                else
+                    RenderPages(source, pages ?? Enumerable.Range(0, count).ToList(), name, work, made);
+            }
+            result.OutputBytes = made.Sum(Size);
+            result.Outputs.AddRange(made.Select(file => Place(file, input)));
+            if (settings.RevealWhenDone) platform.Reveal(result.Outputs[0]);
+            return result;
+        }
+        finally
+        {
+            Directory.Delete(work, true);
+        }
+    }
+
+    private static string AddTo(List<string> made, string file)
+    {
+        made.Add(file);
+        return file;
+    }
+
+    private static long Size(string file) => new FileInfo(file).Length;
+
+    /// <summary>"1-3, 5, 8-" (1-based) -> page indices; empty means all pages (null).</summary>
+    internal static List<int>? ParsePages(string range, int count)
+    {
+        if (range.Trim().Length == 0) return null;
+        var pages = new List<int>();
+        foreach (var part in range.Split(','))
+        {
+            var m = Regex.Match(part, @"^\s*(\d+)\s*(-\s*(\d*))?\s*$");
+            if (!m.Success) throw new ConversionException(Lang.T("Invalid page range: %@", range));
+            int first = int.Parse(m.Groups[1].Value);
+            int last = m.Groups[3].Length > 0 ? int.Parse(m.Groups[3].Value) : m.Groups[2].Success ? count : first;
+            for (int page = Math.Max(first, 1); page <= Math.Min(last, count); page++) pages.Add(page - 1);
+        }
+        return pages.Count > 0 ? pages : throw new ConversionException(Lang.T("Invalid page range: %@", range));
+    }
+
+    private string RestoreOriginals(string input, string pdf, string work, List<string> notes)
+    {
+        List<(PixelImage Pixels, byte[] Bytes)> originals;
+        try
+        {
+            using var package = ZipFile.OpenRead(input);
+            originals = package.Entries.Where(e => ("/" + e.FullName).Contains("/media/")).Select(e =>
+            {
+                using var bytes = new MemoryStream();
+                using (var stream = e.Open()) stream.CopyTo(bytes);
+                return (Pixels: platform.Decode(bytes.ToArray())!, Bytes: bytes.ToArray());
+            }).Where(o => o.Pixels != null).ToList();
+        }
+        catch (InvalidDataException)
+        {
+            return pdf; // not a zip package
+        }
+        var graph = PdfGraph.Load(pdf, work);
+        var updates = new JsonObject();
+        foreach (var imageRef in graph.ImageRefs)
+        {
+            var dict = PdfGraph.Copy(graph.StreamDict(imageRef)!);
+            var original = originals.FirstOrDefault(o => o.Pixels.Width == PdfGraph.Int(dict["/Width"]) && o.Pixels.Height == PdfGraph.Int(dict["/Height"]));
+            if (dict["/Filter"]?.ToJsonString().Contains("/DCTDecode") != true || original.Bytes == null) continue;
+            bool jpeg = original.Bytes is [0xFF, 0xD8, ..];
+            dict.Remove("/Length"); dict.Remove("/DecodeParms");
+            dict["/Filter"] = jpeg ? "/DCTDecode" : "/FlateDecode";
+            if (!jpeg) { dict["/ColorSpace"] = "/DeviceRGB"; dict["/BitsPerComponent"] = 8; }
+            var dataFile = Path.Combine(work, $"original-{updates.Count}.bin");
+            File.WriteAllBytes(dataFile, jpeg ? original.Bytes : ImageCodec.Flate(original.Pixels.Data));
+            updates["obj:" + imageRef] = new JsonObject { ["stream"] = new JsonObject { ["dict"] = dict, ["datafile"] = dataFile } };
+        }
+        if (updates.Count == 0) return pdf;
+        var restored = Path.Combine(work, "restored.pdf");
+        PdfGraph.WriteUpdate(updates, graph.MaxObjectId, restored + ".json");
+        Qpdf.Run([pdf, "--update-from-json=" + restored + ".json", restored], work);
+        notes.Add(Lang.T("%@ restored from the originals.", Lang.Pictures(updates.Count)));
+        return restored;
+    }
+
+    private void CompressPdf(string source, string target, List<int>? pages, string work, List<string> notes)
+    {
+        PdfEngine.Options Options(PdfEngine.ImagePolicy policy) => new()
+        {
+            Policy = policy, OptimizeStructure = true, PageIndices = pages, StripMetadata = settings.StripMetadata, Password = password,
+        };
+        bool toTarget = settings.Preset == QualityPreset.TargetSize;
+        long limit = (long)(settings.TargetSizeMb * 1024 * 1024);
+        (string File, string Note) kept = ("", "");
+        // Target size keeps the first preset, from the best quality down, that fits; else the smallest.
+        foreach (var preset in toTarget ? QualityPresets.Named : [settings.Preset])
+        {
+            var policy = preset.Policy(settings);
+            var attempt = Path.Combine(work, $"{preset}.pdf");
+            var note = PdfEngine.Process(source, attempt, Options(policy), work, platform).Summary(policy);
+            if (kept.File == "" || Size(attempt) < Size(kept.File) || toTarget && Size(attempt) <= limit) kept = (attempt, note);
+            if (toTarget && Size(attempt) <= limit) { toTarget = false; break; }
+        }
+        if (toTarget) notes.Add(Lang.T("The target of %@ was not reached; the smallest result is kept.", FileSize.Format(limit)));
+        if (settings.NeverLarger && Size(kept.File) >= Size(source))
+        {
+            if (pages != null || settings.StripMetadata || password.Length > 0)
+                PdfEngine.Process(source, target, Options(new PdfEngine.ImagePolicy.Untouched()), work, platform);
+            else
+                File.Copy(source, target);
+            kept.Note = Lang.T("Compression would not make this file smaller; the original content was kept.");
+        }
+        else
+            File.Copy(kept.File, target);
+        notes.Add(kept.Note);
+    }
+
+    private void RenderPages(string source, List<int> pages, string name, string work, List<string> made)
+    {
+        var numbers = pages.Select(p => (p + 1).ToString(CultureInfo.InvariantCulture)).ToList();
+        if (settings.Format == OutputFormat.Txt)
+        {
+            File.WriteAllText(AddTo(made, name + ".txt"), string.Concat(numbers.Select(n =>
+                Qpdf.Run(["-enc", "UTF-8", "-f", n, "-l", n, source, "-"], work, "pdftotext"))));
+            return;
+        }
+        var quality = ((int)Math.Round(settings.ImageQuality * 100)).ToString(CultureInfo.InvariantCulture);
+        bool heic = settings.Format == OutputFormat.Heic;
+        foreach (var n in numbers)
+        {
+            var file = numbers.Count == 1 ? name : $"{name}-{n}";
+            var args = new List<string> { "-" + OutputFormats.Id(heic ? OutputFormat.Png : settings.Format), "-r", settings.ImageDpi.ToString(CultureInfo.InvariantCulture),
+                "-f", n, "-l", n, "-singlefile", "-jpegopt", "quality=" + quality };
+            if (settings.TransparentBackground && settings.Format is OutputFormat.Png or OutputFormat.Tiff) args.Add("-transp");
+            Qpdf.Run([.. args, source, file], work, "pdftocairo");
+            if (heic) Qpdf.Run(["-q", quality, "-o", file + ".heic", file + ".png"], work, "heif-enc");
+            made.Add($"{file}.{settings.Format.Extension()}");
+        }
+    }
+
+    private string Place(string file, string input)
+    {
+        var folder = settings.SaveNextToOriginal ? Path.GetDirectoryName(input)! : Directory.CreateDirectory(settings.OutputFolderPath).FullName;
+        var target = Path.Combine(folder, Path.GetFileName(file));
+        if (File.Exists(target) && settings.ExistingFilePolicy == ExistingFilePolicy.Replace) platform.Recycle(target);
+        for (var n = 2; File.Exists(target); n++)
+            target = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(file)} ({n}){Path.GetExtension(file)}");
+        File.Move(file, target);
+        return target;
+    }
+}

@@ -1,0 +1,19 @@
+namespace SlidePress.Core;
+
+public sealed record PixelImage(int Width, int Height, int Components, byte[] Data);
+
+public interface IPixelCodec
+{
+    byte[]? EncodeJpeg(PixelImage image, double quality);
+
+    /// <summary>RGB pixels of an encoded picture, or null for what the codec cannot read.</summary>
+    PixelImage? Decode(byte[] encoded);
+}
+
+public interface IPlatform : IPixelCodec
+{
+    void ExportPdf(string input, string pdf, bool grayscale);
+    void SavePresentation(string input, string pptx);
+    void Recycle(string path);
+    void Reveal(string path);
+}

@@ -1,0 +1,25 @@
+using System.Diagnostics;
+using System.Text;
+
+namespace SlidePress.Core;
+
+public static class Qpdf
+{
+    /// <summary>Returns standard output; exit 3 only means warnings.</summary>
+    public static string Run(IEnumerable<string> args, string work, string program = "qpdf")
+    {
+        // net48 has no ArgumentList, so each argument is quoted.
+        var info = new ProcessStartInfo(program, string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\"")))
+        {
+            WorkingDirectory = work, UseShellExecute = false, CreateNoWindow = true,
+            RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8,
+        };
+        using var process = Process.Start(info)!;
+        var error = process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        if (process.ExitCode is not (0 or 3))
+            throw new ConversionException($"{program}: {error.Result.Trim()}");
+        return output;
+    }
+}

@@ -1,0 +1,64 @@
+// Stand-in for PowerPoint and Word, host programs that are not available here: their ProgIds with
+// just the calls SlidePress makes, handing the real work to LibreOffice and, for grayscale, Ghostscript.
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+namespace Office;
+
+[ProgId("PowerPoint.Application")]
+public class PowerPointApplication
+{
+    public PowerPointApplication Presentations => this;
+    public PowerPointApplication Documents => this;
+
+    public OfficeFile Open(string fileName, int readOnly = -1, int untitled = 0, int withWindow = 0) =>
+        File.Exists(fileName) ? new OfficeFile(fileName) : throw new COMException("Cannot open " + fileName);
+
+    public void Quit() { }
+}
+
+[ProgId("Word.Application")]
+public sealed class WordApplication : PowerPointApplication;
+
+public sealed class OfficeFile(string fileName)
+{
+    public OfficeFile PrintOptions => this;
+    public int PrintColorType { get; set; } = 1;
+
+    /// <summary>Formats: 32 (PowerPoint) and 17 (Word) PDF, 24 PowerPoint presentation.</summary>
+    public void SaveAs(string path, int format)
+    {
+        var work = Path.Combine(Path.GetTempPath(), "office-" + Guid.NewGuid().ToString("N"));
+        var type = format == 24 ? "pptx" : "pdf";
+        var converted = Path.Combine(work, Path.GetFileNameWithoutExtension(fileName) + "." + type);
+        try
+        {
+            Run("soffice", $"--headless \"-env:UserInstallation=file://{work}/profile\" --convert-to {type} --outdir \"{work}\" \"{fileName}\"");
+            if (PrintColorType == 2 && type == "pdf")
+            {
+                Run("gs", $"-q -dSAFER -dBATCH -dNOPAUSE -sDEVICE=pdfwrite -sColorConversionStrategy=Gray -dProcessColorModel=/DeviceGray -o \"{work}/gray.pdf\" \"{converted}\"");
+                converted = work + "/gray.pdf";
+            }
+            File.Copy(converted, path, true);
+        }
+        catch (FileNotFoundException)
+        {
+            throw new COMException("Cannot convert " + Path.GetFileName(fileName));
+        }
+        finally
+        {
+            if (Directory.Exists(work)) Directory.Delete(work, true);
+        }
+    }
+
+    public void Close() { }
+
+    private static void Run(string program, string arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        process.StandardError.ReadToEndAsync();
+        process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        if (process.ExitCode != 0) throw new COMException($"{program} failed ({process.ExitCode})");
+    }
+}
