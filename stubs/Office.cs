@@ -1,5 +1,5 @@
 // Stand-in for PowerPoint and Word, host programs that are not available here: their ProgIds with
-// just the calls SlidePress makes, handing the real work to LibreOffice and, for grayscale, Ghostscript.
+// the calls SlidePress makes, handing the work to LibreOffice and, for grayscale, Ghostscript.
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
@@ -11,8 +11,7 @@ public class PowerPointApplication
     public PowerPointApplication Presentations => this;
     public PowerPointApplication Documents => this;
 
-    public OfficeFile Open(string fileName, int readOnly = -1, int untitled = 0, int withWindow = 0) =>
-        File.Exists(fileName) ? new OfficeFile(fileName) : throw new COMException("Cannot open " + fileName);
+    public OfficeFile Open(string fileName, int readOnly = -1, int untitled = 0, int withWindow = 0) => new(fileName);
 
     public void Quit() { }
 }
@@ -23,27 +22,24 @@ public sealed class WordApplication : PowerPointApplication;
 public sealed class OfficeFile(string fileName)
 {
     public OfficeFile PrintOptions => this;
-    public int PrintColorType { get; set; } = 1;
+    public int PrintColorType { get; set; } = 1; // 2: grayscale
 
-    /// <summary>Formats: 32 (PowerPoint) and 17 (Word) PDF, 24 PowerPoint presentation.</summary>
+    // format: 32 (PowerPoint) or 17 (Word) PDF, 24 PowerPoint presentation
     public void SaveAs(string path, int format)
     {
-        var work = Path.Combine(Path.GetTempPath(), "office-" + Guid.NewGuid().ToString("N"));
+        var work = Path.Combine(Path.GetTempPath(), "office-" + Guid.NewGuid());
         var type = format == 24 ? "pptx" : "pdf";
-        var converted = Path.Combine(work, Path.GetFileNameWithoutExtension(fileName) + "." + type);
+        var converted = $"{work}/{Path.GetFileNameWithoutExtension(fileName)}.{type}";
+        bool gray = PrintColorType == 2 && format != 24;
         try
         {
             Run("soffice", $"--headless \"-env:UserInstallation=file://{work}/profile\" --convert-to {type} --outdir \"{work}\" \"{fileName}\"");
-            if (PrintColorType == 2 && type == "pdf")
-            {
-                Run("gs", $"-q -dSAFER -dBATCH -dNOPAUSE -sDEVICE=pdfwrite -sColorConversionStrategy=Gray -dProcessColorModel=/DeviceGray -o \"{work}/gray.pdf\" \"{converted}\"");
-                converted = work + "/gray.pdf";
-            }
-            File.Copy(converted, path, true);
+            if (gray) Run("gs", $"-q -dSAFER -dBATCH -dNOPAUSE -sDEVICE=pdfwrite -sColorConversionStrategy=Gray -dProcessColorModel=/DeviceGray -o \"{work}/gray.pdf\" \"{converted}\"");
+            File.Copy(gray ? work + "/gray.pdf" : converted, path, true);
         }
         catch (FileNotFoundException)
         {
-            throw new COMException("Cannot convert " + Path.GetFileName(fileName));
+            throw new COMException("Cannot convert " + fileName); // as Office fails, with a COM error
         }
         finally
         {
@@ -59,6 +55,5 @@ public sealed class OfficeFile(string fileName)
         process.StandardError.ReadToEndAsync();
         process.StandardOutput.ReadToEnd();
         process.WaitForExit();
-        if (process.ExitCode != 0) throw new COMException($"{program} failed ({process.ExitCode})");
     }
 }

@@ -1,33 +1,28 @@
-// Stand-in for the maker's shared library Valnovik.Common, which is not available here: only
-// the members that SlidePress calls, written from its callers.
+// Stand-in for the maker's shared library Valnovik.Common, which is not available here: the
+// members that SlidePress calls, written from its callers.
 using System.Text.Json;
 using System.Windows.Forms;
 
 namespace Valnovik.Common;
 
-/// <summary>Names and version of a product; the last three values are not read here.</summary>
-public sealed record ProductInfo(string DisplayName, string Name, string Slug, string Version,
-    string Extra, object? ExtraOption, object? ExtraValue);
+// The last three values are not read here.
+public sealed record ProductInfo(string DisplayName, string Name, string Slug, string Version, string Extra, object? Option, object? Value);
 
-public sealed class SettingsStore<T> where T : new()
+public sealed class SettingsStore<T>(string file) where T : new()
 {
-    public string FilePath { get; }
-
-    private SettingsStore(string filePath) => FilePath = filePath;
-
-    public static SettingsStore<T> For(ProductInfo product) => new(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), product.Name, "settings.json"));
+    public static SettingsStore<T> For(ProductInfo product) =>
+        new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), product.Name, "settings.json"));
 
     public T Load()
     {
-        try { return JsonSerializer.Deserialize<T>(File.ReadAllText(FilePath)) ?? new T(); }
-        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { return new T(); }
+        try { return JsonSerializer.Deserialize<T>(File.ReadAllText(file)) ?? new T(); }
+        catch (Exception ex) when (ex is IOException or JsonException) { return new T(); }
     }
 
     public void Save(T settings)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-        File.WriteAllText(FilePath, JsonSerializer.Serialize(settings));
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, JsonSerializer.Serialize(settings));
     }
 }
 

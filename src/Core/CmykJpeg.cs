@@ -9,9 +9,8 @@ public static class CmykJpeg
         int stride = image.Width * image.Components;
         var rows = Enumerable.Range(0, image.Height).Select(y => new SampleRow(
             image.Data.AsSpan(y * stride, stride).ToArray(), image.Width, 8, (byte)image.Components)).ToArray();
-        var space = image.Components switch { 1 => Colorspace.Grayscale, 3 => Colorspace.RGB, _ => Colorspace.CMYK };
         using var output = new MemoryStream();
-        using var jpeg = new JpegImage(rows, space);
+        using var jpeg = new JpegImage(rows, image.Components == 1 ? Colorspace.Grayscale : Colorspace.CMYK);
         jpeg.WriteJpeg(output, new CompressionParameters { Quality = (int)Math.Round(quality * 100) });
         return output.ToArray();
     }

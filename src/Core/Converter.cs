@@ -22,37 +22,35 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
     public ConversionResult Convert(string input, Action<string> log)
     {
         var extension = Path.GetExtension(input).ToLowerInvariant();
-        bool presentation = Presentations.Contains(extension);
+        bool presentation = Presentations.Contains(extension), gray = presentation && settings.Grayscale;
         if (extension != ".pdf" && !presentation && !Documents.Contains(extension))
             throw new ConversionException(Lang.T("Unsupported file type: %@", extension));
         if (settings.Format == OutputFormat.Pptx && !presentation)
             throw new ConversionException(Lang.T("PPTX output needs a presentation."));
         var work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "slidepress-" + Guid.NewGuid().ToString("N"))).FullName;
         var name = Path.Combine(work, Path.GetFileNameWithoutExtension(input) + settings.FileSuffix);
-        var result = new ConversionResult { InputBytes = new FileInfo(input).Length };
-        var made = new List<string>();
+        var made = new List<string> { $"{name}.{settings.Format.Extension()}" };
+        var result = new ConversionResult { InputBytes = Size(input) };
         try
         {
             if (settings.Format == OutputFormat.Pptx)
-                platform.SavePresentation(input, AddTo(made, name + ".pptx"));
+                platform.SavePresentation(input, made[0]);
             else
             {
                 var source = input;
                 if (extension != ".pdf")
                 {
                     log(Lang.T("Exporting with Office…"));
-                    source = Path.Combine(work, "office.pdf");
-                    // Grayscale is PowerPoint's own export; restoring would bring the colour back.
-                    bool gray = presentation && settings.Grayscale;
-                    platform.ExportPdf(input, source, gray);
+                    platform.ExportPdf(input, source = Path.Combine(work, "office.pdf"), gray);
+                    // Restoring a grayscale export would bring the colour back.
                     if (settings.RestoreOriginalImages && !gray) source = RestoreOriginals(input, source, work, result.Notes);
                 }
                 int count = int.Parse(Qpdf.Run(["--show-npages", source], work));
                 var pages = ParsePages(settings.PageRange, count);
                 if (settings.Format == OutputFormat.Pdf)
-                    CompressPdf(source, AddTo(made, name + ".pdf"), pages, work, result.Notes);
+                    CompressPdf(source, made[0], pages, work, result.Notes);
                 else
-                    RenderPages(source, pages ?? Enumerable.Range(0, count).ToList(), name, work, made);
+                    made = RenderPages(source, pages ?? Enumerable.Range(0, count).ToList(), name, work);
             }
             result.OutputBytes = made.Sum(Size);
             result.Outputs.AddRange(made.Select(file => Place(file, input)));
@@ -65,42 +63,36 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
         }
     }
 
-    private static string AddTo(List<string> made, string file)
-    {
-        made.Add(file);
-        return file;
-    }
-
     private static long Size(string file) => new FileInfo(file).Length;
 
     /// <summary>"1-3, 5, 8-" (1-based) -> page indices; empty means all pages (null).</summary>
     internal static List<int>? ParsePages(string range, int count)
     {
-        if (range.Trim().Length == 0) return null;
+        if (range.Trim() == "") return null;
         var pages = new List<int>();
-        foreach (var part in range.Split(','))
+        foreach (var m in range.Split(',').Select(part => Regex.Match(part, @"^\s*(\d+)\s*(-\s*(\d*))?\s*$")))
         {
-            var m = Regex.Match(part, @"^\s*(\d+)\s*(-\s*(\d*))?\s*$");
-            if (!m.Success) throw new ConversionException(Lang.T("Invalid page range: %@", range));
-            int first = int.Parse(m.Groups[1].Value);
-            int last = m.Groups[3].Length > 0 ? int.Parse(m.Groups[3].Value) : m.Groups[2].Success ? count : first;
+            if (!m.Success) { pages.Clear(); break; }
+            int first = int.Parse(m.Groups[1].Value), last = m.Groups[3].Length > 0 ? int.Parse(m.Groups[3].Value) : m.Groups[2].Success ? count : first;
             for (int page = Math.Max(first, 1); page <= Math.Min(last, count); page++) pages.Add(page - 1);
         }
         return pages.Count > 0 ? pages : throw new ConversionException(Lang.T("Invalid page range: %@", range));
     }
 
+    // Office's JPEG copy of a picture is replaced by the package's original of the same pixel size:
+    // a JPEG as it is, others packed losslessly as RGB.
     private string RestoreOriginals(string input, string pdf, string work, List<string> notes)
     {
-        List<(PixelImage Pixels, byte[] Bytes)> originals;
+        var originals = new List<(PixelImage Pixels, byte[] Bytes)>();
         try
         {
             using var package = ZipFile.OpenRead(input);
-            originals = package.Entries.Where(e => ("/" + e.FullName).Contains("/media/")).Select(e =>
+            foreach (var entry in package.Entries.Where(e => ("/" + e.FullName).Contains("/media/")))
             {
                 using var bytes = new MemoryStream();
-                using (var stream = e.Open()) stream.CopyTo(bytes);
-                return (Pixels: platform.Decode(bytes.ToArray())!, Bytes: bytes.ToArray());
-            }).Where(o => o.Pixels != null).ToList();
+                using (var stream = entry.Open()) stream.CopyTo(bytes);
+                if (platform.Decode(bytes.ToArray()) is { } pixels) originals.Add((pixels, bytes.ToArray()));
+            }
         }
         catch (InvalidDataException)
         {
@@ -111,14 +103,14 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
         foreach (var imageRef in graph.ImageRefs)
         {
             var dict = PdfGraph.Copy(graph.StreamDict(imageRef)!);
-            var original = originals.FirstOrDefault(o => o.Pixels.Width == PdfGraph.Int(dict["/Width"]) && o.Pixels.Height == PdfGraph.Int(dict["/Height"]));
-            if (dict["/Filter"]?.ToJsonString().Contains("/DCTDecode") != true || original.Bytes == null) continue;
-            bool jpeg = original.Bytes is [0xFF, 0xD8, ..];
+            var (pixels, bytes) = originals.FirstOrDefault(o => o.Pixels.Width == PdfGraph.Int(dict["/Width"]) && o.Pixels.Height == PdfGraph.Int(dict["/Height"]));
+            if (!$"{dict["/Filter"]}".Contains("/DCTDecode") || bytes == null) continue;
+            bool jpeg = bytes is [0xFF, 0xD8, ..];
             dict.Remove("/Length"); dict.Remove("/DecodeParms");
             dict["/Filter"] = jpeg ? "/DCTDecode" : "/FlateDecode";
-            if (!jpeg) { dict["/ColorSpace"] = "/DeviceRGB"; dict["/BitsPerComponent"] = 8; }
-            var dataFile = Path.Combine(work, $"original-{updates.Count}.bin");
-            File.WriteAllBytes(dataFile, jpeg ? original.Bytes : ImageCodec.Flate(original.Pixels.Data));
+            if (!jpeg) (dict["/ColorSpace"], dict["/BitsPerComponent"]) = ("/DeviceRGB", 8);
+            var dataFile = Path.Combine(work, $"original-{updates.Count}");
+            File.WriteAllBytes(dataFile, jpeg ? bytes : ImageCodec.Flate(pixels.Data));
             updates["obj:" + imageRef] = new JsonObject { ["stream"] = new JsonObject { ["dict"] = dict, ["datafile"] = dataFile } };
         }
         if (updates.Count == 0) return pdf;
@@ -131,10 +123,8 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
 
     private void CompressPdf(string source, string target, List<int>? pages, string work, List<string> notes)
     {
-        PdfEngine.Options Options(PdfEngine.ImagePolicy policy) => new()
-        {
-            Policy = policy, OptimizeStructure = true, PageIndices = pages, StripMetadata = settings.StripMetadata, Password = password,
-        };
+        PdfEngine.Options Options(PdfEngine.ImagePolicy policy) =>
+            new() { Policy = policy, OptimizeStructure = true, PageIndices = pages, StripMetadata = settings.StripMetadata, Password = password };
         bool toTarget = settings.Preset == QualityPreset.TargetSize;
         long limit = (long)(settings.TargetSizeMb * 1024 * 1024);
         (string File, string Note) kept = ("", "");
@@ -144,44 +134,47 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
             var policy = preset.Policy(settings);
             var attempt = Path.Combine(work, $"{preset}.pdf");
             var note = PdfEngine.Process(source, attempt, Options(policy), work, platform).Summary(policy);
-            if (kept.File == "" || Size(attempt) < Size(kept.File) || toTarget && Size(attempt) <= limit) kept = (attempt, note);
-            if (toTarget && Size(attempt) <= limit) { toTarget = false; break; }
+            bool fits = toTarget && Size(attempt) <= limit;
+            if (kept.File == "" || fits || Size(attempt) < Size(kept.File)) kept = (attempt, note);
+            if (fits) { toTarget = false; break; }
         }
         if (toTarget) notes.Add(Lang.T("The target of %@ was not reached; the smallest result is kept.", FileSize.Format(limit)));
         if (settings.NeverLarger && Size(kept.File) >= Size(source))
         {
-            if (pages != null || settings.StripMetadata || password.Length > 0)
-                PdfEngine.Process(source, target, Options(new PdfEngine.ImagePolicy.Untouched()), work, platform);
+            if (pages != null || settings.StripMetadata || password != "")
+                PdfEngine.Process(source, kept.File, Options(new PdfEngine.ImagePolicy.Untouched()), work, platform);
             else
-                File.Copy(source, target);
+                File.Copy(source, kept.File, true);
             kept.Note = Lang.T("Compression would not make this file smaller; the original content was kept.");
         }
-        else
-            File.Copy(kept.File, target);
+        File.Copy(kept.File, target);
         notes.Add(kept.Note);
     }
 
-    private void RenderPages(string source, List<int> pages, string name, string work, List<string> made)
+    // Page images through pdftocairo (HEIC from its PNG through heif-enc), or the pages' text.
+    private List<string> RenderPages(string source, List<int> pages, string name, string work)
     {
         var numbers = pages.Select(p => (p + 1).ToString(CultureInfo.InvariantCulture)).ToList();
         if (settings.Format == OutputFormat.Txt)
         {
-            File.WriteAllText(AddTo(made, name + ".txt"), string.Concat(numbers.Select(n =>
-                Qpdf.Run(["-enc", "UTF-8", "-f", n, "-l", n, source, "-"], work, "pdftotext"))));
-            return;
+            File.WriteAllText(name + ".txt", string.Concat(numbers.Select(n => Qpdf.Run(["-enc", "UTF-8", "-f", n, "-l", n, source, "-"], work, "pdftotext"))));
+            return [name + ".txt"];
         }
-        var quality = ((int)Math.Round(settings.ImageQuality * 100)).ToString(CultureInfo.InvariantCulture);
+        var quality = Math.Round(settings.ImageQuality * 100).ToString(CultureInfo.InvariantCulture);
         bool heic = settings.Format == OutputFormat.Heic;
-        foreach (var n in numbers)
+        return numbers.Select(n =>
         {
             var file = numbers.Count == 1 ? name : $"{name}-{n}";
-            var args = new List<string> { "-" + OutputFormats.Id(heic ? OutputFormat.Png : settings.Format), "-r", settings.ImageDpi.ToString(CultureInfo.InvariantCulture),
-                "-f", n, "-l", n, "-singlefile", "-jpegopt", "quality=" + quality };
-            if (settings.TransparentBackground && settings.Format is OutputFormat.Png or OutputFormat.Tiff) args.Add("-transp");
-            Qpdf.Run([.. args, source, file], work, "pdftocairo");
+            Qpdf.Run(["-" + OutputFormats.Id(heic ? OutputFormat.Png : settings.Format), "-r", settings.ImageDpi.ToString(CultureInfo.InvariantCulture),
+                "-f", n, "-l", n, "-singlefile", .. settings.Format switch
+                {
+                    OutputFormat.Jpeg => ["-jpegopt", "quality=" + quality],
+                    OutputFormat.Png or OutputFormat.Tiff when settings.TransparentBackground => ["-transp"],
+                    _ => new string[0],
+                }, source, file], work, "pdftocairo");
             if (heic) Qpdf.Run(["-q", quality, "-o", file + ".heic", file + ".png"], work, "heif-enc");
-            made.Add($"{file}.{settings.Format.Extension()}");
-        }
+            return $"{file}.{settings.Format.Extension()}";
+        }).ToList();
     }
 
     private string Place(string file, string input)

@@ -1,3 +1,5 @@
+using static SlidePress.Core.PdfEngine;
+
 namespace SlidePress.Core;
 
 public sealed class ExportSettings
@@ -46,28 +48,26 @@ public static class QualityPresets
 
     public static IEnumerable<QualityPreset> Named => Enum.GetValues(typeof(QualityPreset)).Cast<QualityPreset>().Take(6);
 
-    public static PdfEngine.ImagePolicy Policy(this QualityPreset preset, ExportSettings settings) => preset switch
+    public static ImagePolicy Policy(this QualityPreset preset, ExportSettings settings) => preset switch
     {
-        QualityPreset.Original => new PdfEngine.ImagePolicy.Untouched(),
-        QualityPreset.Print => new PdfEngine.ImagePolicy.Lossless(null),
-        QualityPreset.High => new PdfEngine.ImagePolicy.Lossless(300),
-        QualityPreset.Balanced => new PdfEngine.ImagePolicy.Lossy(new(150, 0.75)),
-        QualityPreset.Screen => new PdfEngine.ImagePolicy.Lossy(new(96, 0.60)),
-        QualityPreset.Minimum => new PdfEngine.ImagePolicy.Lossy(new(72, 0.40)),
-        _ => new PdfEngine.ImagePolicy.Lossy(new(settings.CustomPpi, settings.CustomQuality)),
+        QualityPreset.Original => new ImagePolicy.Untouched(),
+        QualityPreset.Print => new ImagePolicy.Lossless(null),
+        QualityPreset.High => new ImagePolicy.Lossless(300),
+        QualityPreset.Balanced => new ImagePolicy.Lossy(new(150, 0.75)),
+        QualityPreset.Screen => new ImagePolicy.Lossy(new(96, 0.60)),
+        QualityPreset.Minimum => new ImagePolicy.Lossy(new(72, 0.40)),
+        _ => new ImagePolicy.Lossy(new(settings.CustomPpi, settings.CustomQuality)),
     };
 }
 
 public sealed record ImageCompression(double Ppi, double Quality);
 
-/// <summary>KeepBoth writes "name (2).ext"; Replace sends the old file to the Recycle Bin.</summary>
 public enum ExistingFilePolicy { KeepBoth, Replace }
 
 public sealed class ConversionException(string message) : Exception(message);
 
 public static class FileSize
 {
-    public static string Format(long bytes) => bytes < 1024 * 1024
-        ? $"{(bytes + 512) / 1024} KB"
-        : (bytes / 1048576.0).ToString("0.0 MB", System.Globalization.CultureInfo.InvariantCulture);
+    public static string Format(long bytes) =>
+        bytes < 1048576 ? $"{(bytes + 512) / 1024} KB" : (bytes / 1048576.0).ToString("0.0 MB", System.Globalization.CultureInfo.InvariantCulture);
 }

@@ -51,12 +51,8 @@ public sealed class PdfGraph
         IReadOnlyList<string> refs, string pdf, string work, string decodeLevel)
     {
         var result = new Dictionary<string, (JsonObject, string)>();
-        if (refs.Count == 0) return result;
-        var prefix = Path.Combine(work, "stream-" + Guid.NewGuid().ToString("N"));
-        var dumped = JsonNode.Parse(Qpdf.Run(
-            new[] { pdf, "--json=2", "--json-key=qpdf", "--json-stream-data=file", "--json-stream-prefix=" + prefix,
-                "--decode-level=" + decodeLevel }
-            .Concat(refs.Select(r => "--json-object=" + string.Join(",", r.Split(' ').Take(2)))), work))!["qpdf"]![1]!;
+        var dumped = JsonNode.Parse(Qpdf.Run([pdf, "--json=2", "--json-key=qpdf", "--json-stream-data=file", "--decode-level=" + decodeLevel,
+            "--json-stream-prefix=" + Path.Combine(work, "stream-" + Guid.NewGuid()), .. refs.Select(r => "--json-object=" + string.Join(",", r.Split(' ').Take(2)))], work))!["qpdf"]![1]!;
         foreach (var r in refs)
             if (dumped["obj:" + r]?["stream"] is { } stream && Str(stream["datafile"]) is { } file)
                 result[r] = ((JsonObject)stream["dict"]!, file);
@@ -67,7 +63,7 @@ public sealed class PdfGraph
         File.WriteAllText(file, new JsonObject
         {
             ["qpdf"] = new JsonArray(
-                new JsonObject { ["jsonversion"] = 2, ["pushedinheritedpageresources"] = false, ["calledgetallpages"] = false, ["maxobjectid"] = maxObjectId },
+                new JsonObject { ["jsonversion"] = 2, ["maxobjectid"] = maxObjectId },
                 updates),
         }.ToJsonString());
 }

@@ -10,13 +10,12 @@ public static class Placement
     // Strings, comments, hex strings and inline images are single tokens that no operator here reads.
     private static readonly Regex Token = new(@"BI\s.*?\sEI(?=\s)|\((?:\\.|[^\\)])*\)|%[^\r\n]*|<[^<>]*>|/?[^\s()<>\[\]{}/%]+", RegexOptions.Singleline);
 
-    /// <summary>Image ref -> pixels per displayed inch (the smaller axis, the smallest placement), from
-    /// the pages' content streams and the forms they draw.</summary>
+    /// <summary>Image ref -> pixels per displayed inch on the smaller axis, the smallest over its placements.</summary>
     public static Dictionary<string, double> Scan(PdfGraph graph, string pdf, string work)
     {
         var found = new Dictionary<string, double>();
         var pages = graph.PageRefs.Select(p => graph.Dictionary(JsonValue.Create(p))!).ToList();
-        var streams = graph.DumpStreams(pages.SelectMany(p => Refs(p["/Contents"])).Concat(graph.StreamRefs("/Form")).Distinct().ToList(), pdf, work, "generalized");
+        var streams = graph.DumpStreams([.. pages.SelectMany(p => Refs(p["/Contents"])), .. graph.StreamRefs("/Form")], pdf, work, "generalized");
 
         void Run(JsonNode? content, JsonObject? resources, double[] ctm, int depth)
         {
@@ -33,14 +32,12 @@ public static class Placement
                     else if (token == "Do" && operands.Count > 0 && PdfGraph.Str(graph.Dictionary(resources?["/XObject"])?[operands[^1]]) is { } xref
                         && graph.StreamDict(xref) is { } dict)
                     {
-                        if (PdfGraph.Int(dict["/Width"]) is { } w && PdfGraph.Int(dict["/Height"]) is { } h && PdfGraph.Str(dict["/Subtype"]) == "/Image")
-                        {
-                            double ppi = Math.Min(w * 72 / Math.Sqrt(ctm[0] * ctm[0] + ctm[1] * ctm[1]), h * 72 / Math.Sqrt(ctm[2] * ctm[2] + ctm[3] * ctm[3]));
-                            if (ppi < double.PositiveInfinity) found[xref] = Math.Min(ppi, found.TryGetValue(xref, out var seen) ? seen : ppi);
-                        }
-                        else if (PdfGraph.Str(dict["/Subtype"]) == "/Form" && depth < 16)
+                        if (PdfGraph.Str(dict["/Subtype"]) == "/Form" && depth < 16)
                             Run(JsonValue.Create(xref), graph.Dictionary(dict["/Resources"]) ?? resources, Multiply(graph.Resolve(dict["/Matrix"]) is JsonArray { Count: 6 } m
                                 ? m.Select(n => PdfGraph.Num(graph.Resolve(n)) ?? 0).ToArray() : [1, 0, 0, 1, 0, 0], ctm), depth + 1);
+                        else if (PdfGraph.Int(dict["/Width"]) is { } w && PdfGraph.Int(dict["/Height"]) is { } h
+                            && Math.Min(w * 72 / Math.Sqrt(ctm[0] * ctm[0] + ctm[1] * ctm[1]), h * 72 / Math.Sqrt(ctm[2] * ctm[2] + ctm[3] * ctm[3])) is var ppi and < double.PositiveInfinity)
+                            found[xref] = Math.Min(ppi, found.TryGetValue(xref, out var seen) ? seen : ppi);
                     }
                     if (char.IsLetter(token[0]) || token is "'" or "\"") operands.Clear();
                     else operands.Add(token);
@@ -60,10 +57,10 @@ public static class Placement
     private static IEnumerable<string> Refs(JsonNode? node) =>
         node is JsonArray array ? array.Select(PdfGraph.Str).OfType<string>() : PdfGraph.Str(node) is { } single ? [single] : [];
 
+    // m × c, matrices as [a b c d e f]
     private static double[] Multiply(double[] m, double[] c) =>
     [
-        m[0] * c[0] + m[1] * c[2], m[0] * c[1] + m[1] * c[3],
-        m[2] * c[0] + m[3] * c[2], m[2] * c[1] + m[3] * c[3],
+        m[0] * c[0] + m[1] * c[2], m[0] * c[1] + m[1] * c[3], m[2] * c[0] + m[3] * c[2], m[2] * c[1] + m[3] * c[3],
         m[4] * c[0] + m[5] * c[2] + c[4], m[4] * c[1] + m[5] * c[3] + c[5],
     ];
 }
