@@ -8,20 +8,17 @@ namespace SlidePress.App;
 internal sealed class MainForm : Form
 {
     private readonly AppSettings settings = Program.Store.Load();
+    private readonly Label passwordLabel = new() { Dock = DockStyle.Top };
     internal readonly ListBox Files = new() { Dock = DockStyle.Fill, AllowDrop = true };
     internal readonly PropertyGrid Grid = new() { Dock = DockStyle.Fill };
     internal readonly TextBox Password = new() { Dock = DockStyle.Top, UseSystemPasswordChar = true };
     internal readonly TextBox Log = new() { Dock = DockStyle.Bottom, Height = 220, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both };
     internal readonly Button Add = new() { Dock = DockStyle.Top }, Export = new() { Dock = DockStyle.Bottom };
     internal readonly CheckBox Arabic = new() { Dock = DockStyle.Bottom };
-    private readonly Label passwordLabel = new() { Dock = DockStyle.Top };
 
     public MainForm()
     {
-        Icon = Resources.AppIcon;
-        Size = new Size(settings.Width, settings.Height);
-        Grid.SelectedObject = settings.Export;
-        Arabic.Checked = settings.Arabic;
+        (Icon, Size, Grid.SelectedObject, Arabic.Checked) = (Resources.AppIcon, new Size(settings.Width, settings.Height), settings.Export, settings.Arabic);
         var left = new Panel { Dock = DockStyle.Left, Width = 400 };
         left.Controls.AddRange([Files, Add, Arabic, Export]);
         Controls.AddRange([Grid, Password, passwordLabel, Log, left]);
@@ -29,8 +26,8 @@ internal sealed class MainForm : Form
         Arabic.CheckedChanged += (_, _) => Relabel();
         Add.Click += (_, _) =>
         {
-            using var dialog = new OpenFileDialog { Multiselect = true, Filter = Lang.T("Presentations, documents and PDFs") + "|*.pdf;" +
-                string.Join(";", Converter.Presentations.Concat(Converter.Documents).Select(e => "*" + e)) };
+            using var dialog = new OpenFileDialog { Multiselect = true, Filter = Lang.T("Presentations, documents and PDFs") + "|*.pdf;*" +
+                string.Join(";*", Converter.Presentations.Concat(Converter.Documents)) };
             if (dialog.ShowDialog(this) == DialogResult.OK) AddFiles(dialog.FileNames);
         };
         Files.DragEnter += (_, e) => e.Effect = DragDropEffects.Copy;
@@ -57,13 +54,9 @@ internal sealed class MainForm : Form
     private void Relabel()
     {
         Lang.Arabic = settings.Arabic = Arabic.Checked;
-        Text = Lang.AppName;
-        Add.Text = Lang.T("Add files…");
-        Export.Text = Lang.T("Export");
-        Arabic.Text = Lang.T("Arabic interface");
+        (Text, Add.Text, Export.Text, Arabic.Text) = (Lang.AppName, Lang.T("Add files…"), Lang.T("Export"), Lang.T("Arabic interface"));
         passwordLabel.Text = Lang.T("Open password for PDF output (optional)");
-        RightToLeft = Arabic.Checked ? RightToLeft.Yes : RightToLeft.No;
-        RightToLeftLayout = Arabic.Checked;
+        (RightToLeft, RightToLeftLayout) = (Arabic.Checked ? RightToLeft.Yes : RightToLeft.No, Arabic.Checked);
     }
 
     protected override void OnFormClosing(FormClosingEventArgs e)

@@ -65,7 +65,7 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
 
     private static long Size(string file) => new FileInfo(file).Length;
 
-    /// <summary>"1-3, 5, 8-" (1-based) -> page indices; empty means all pages (null).</summary>
+    // "1-3, 5, 8-" (1-based) -> page indices; empty means all pages (null).
     internal static List<int>? ParsePages(string range, int count)
     {
         if (range.Trim() == "") return null;

@@ -11,7 +11,7 @@ public static class ImageCodec
         graph.Resolve(colorSpace) is JsonArray { Count: 4 } cs && PdfGraph.Str(cs[0]) == "/Indexed"
         && PdfGraph.Str(cs[3]) is { } lookup && PdfGraph.IsRef(lookup) && graph.StreamDict(lookup) != null ? lookup : null;
 
-    /// <summary>Null for what is left as it is: image masks, /Decode arrays, other colour spaces.</summary>
+    // Null for what is left as it is: image masks, /Decode arrays, other colour spaces.
     public static DecodedImage? Decode(JsonObject dict, string dataFile, PdfGraph graph, IPixelCodec codec,
         IReadOnlyDictionary<string, string> paletteFiles)
     {
@@ -36,7 +36,7 @@ public static class ImageCodec
         return new DecodedImage(new PixelImage(width, height, n, pixels), baseSpace);
     }
 
-    /// <summary>Components (0 for a space not handled); an /Indexed space gives its base and palette.</summary>
+    // Components (0: not handled); an /Indexed space also gives its base and palette.
     private static (int, JsonNode?, byte[]?) Space(JsonNode? node, PdfGraph graph, IReadOnlyDictionary<string, string> paletteFiles)
     {
         var array = graph.Resolve(node) as JsonArray;

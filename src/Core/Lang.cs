@@ -13,13 +13,12 @@ public static class Lang
 
     public static void Add(string english, string arabic) => ArabicWords[english] = arabic;
 
-    /// <summary>Translates, then fills each %@ and %d with the next argument.</summary>
+    // Translates, then fills each %@ and %d with the next argument.
     public static string T(string text, params object[] args)
     {
         if (Arabic && ArabicWords.TryGetValue(text, out var arabic)) text = arabic;
         var next = 0;
-        return Regex.Replace(text, "%[@d]", m => next < args.Length
-            ? Convert.ToString(args[next++], CultureInfo.InvariantCulture) ?? "" : m.Value);
+        return Regex.Replace(text, "%[@d]", m => next < args.Length ? Convert.ToString(args[next++], CultureInfo.InvariantCulture) : m.Value);
     }
 
     public static string Pictures(int count) => count == 1 ? T("1 picture") : T("%d pictures", count);

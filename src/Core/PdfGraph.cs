@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace SlidePress.Core;
 
-/// <summary>A PDF as qpdf --json=2 shows it: references "N G R", names "/Name", streams {"dict": ...}.</summary>
+// A PDF as qpdf --json=2 shows it: references "N G R", names "/Name", streams {"dict": ...}.
 public sealed class PdfGraph
 {
     private readonly JsonObject objects;
@@ -45,8 +45,7 @@ public sealed class PdfGraph
     public static bool IsRef(string text) => Regex.IsMatch(text, @"^\d+ \d+ R$");
     public static JsonObject Copy(JsonObject dict) => (JsonObject)dict.DeepClone();
 
-    /// <summary>Writes each stream's data to a file, decoded as far as decodeLevel allows; qpdf drops
-    /// /Filter and /DecodeParms from the dictionary of what it decoded.</summary>
+    // Each stream's data in a file, decoded as far as decodeLevel goes; qpdf drops /Filter and /DecodeParms of what it decoded.
     public Dictionary<string, (JsonObject Dict, string DataFile)> DumpStreams(
         IReadOnlyList<string> refs, string pdf, string work, string decodeLevel)
     {

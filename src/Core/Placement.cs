@@ -10,7 +10,7 @@ public static class Placement
     // Strings, comments, hex strings and inline images are single tokens that no operator here reads.
     private static readonly Regex Token = new(@"BI\s.*?\sEI(?=\s)|\((?:\\.|[^\\)])*\)|%[^\r\n]*|<[^<>]*>|/?[^\s()<>\[\]{}/%]+", RegexOptions.Singleline);
 
-    /// <summary>Image ref -> pixels per displayed inch on the smaller axis, the smallest over its placements.</summary>
+    // Image ref -> pixels per displayed inch on the smaller axis, the smallest over its placements.
     public static Dictionary<string, double> Scan(PdfGraph graph, string pdf, string work)
     {
         var found = new Dictionary<string, double>();
