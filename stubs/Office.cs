@@ -49,11 +49,7 @@ public sealed class OfficeFile(string fileName)
 
     public void Close() { }
 
-    private static void Run(string program, string arguments)
-    {
-        using var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-        process.StandardError.ReadToEndAsync();
-        process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-    }
+    // Their few lines of output stay out of the caller's console.
+    private static void Run(string program, string arguments) =>
+        Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!.WaitForExit();
 }

@@ -26,8 +26,7 @@ internal sealed class MainForm : Form
         Arabic.CheckedChanged += (_, _) => Relabel();
         Add.Click += (_, _) =>
         {
-            using var dialog = new OpenFileDialog { Multiselect = true, Filter = Lang.T("Presentations, documents and PDFs") + "|*.pdf;*" +
-                string.Join(";*", Converter.Presentations.Concat(Converter.Documents)) };
+            using var dialog = new OpenFileDialog { Multiselect = true };
             if (dialog.ShowDialog(this) == DialogResult.OK) AddFiles(dialog.FileNames);
         };
         Files.DragEnter += (_, e) => e.Effect = DragDropEffects.Copy;

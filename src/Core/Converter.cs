@@ -27,7 +27,7 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
             throw new ConversionException(Lang.T("Unsupported file type: %@", extension));
         if (settings.Format == OutputFormat.Pptx && !presentation)
             throw new ConversionException(Lang.T("PPTX output needs a presentation."));
-        var work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "slidepress-" + Guid.NewGuid().ToString("N"))).FullName;
+        var work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "slidepress-" + Guid.NewGuid())).FullName;
         var name = Path.Combine(work, Path.GetFileNameWithoutExtension(input) + settings.FileSuffix);
         var made = new List<string> { $"{name}.{settings.Format.Extension()}" };
         var result = new ConversionResult { InputBytes = Size(input) };

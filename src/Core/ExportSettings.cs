@@ -4,7 +4,7 @@ namespace SlidePress.Core;
 
 public sealed class ExportSettings
 {
-    public OutputFormat Format { get; set; } = OutputFormat.Pdf;
+    public OutputFormat Format { get; set; }
     public QualityPreset Preset { get; set; } = QualityPreset.High;
     public double CustomPpi { get; set; } = 150;
     public double CustomQuality { get; set; } = 0.75;
@@ -20,7 +20,7 @@ public sealed class ExportSettings
     public bool SaveNextToOriginal { get; set; } = true;
     public string OutputFolderPath { get; set; } = "";
     public string FileSuffix { get; set; } = "";
-    public ExistingFilePolicy ExistingFilePolicy { get; set; } = ExistingFilePolicy.KeepBoth;
+    public ExistingFilePolicy ExistingFilePolicy { get; set; }
     public bool RevealWhenDone { get; set; } = true;
 }
 

@@ -6,7 +6,7 @@ public interface IPixelCodec
 {
     byte[]? EncodeJpeg(PixelImage image, double quality);
 
-    /// <summary>RGB pixels of an encoded picture, or null for what the codec cannot read.</summary>
+    // RGB pixels, or null for what the codec cannot read.
     PixelImage? Decode(byte[] encoded);
 }
 

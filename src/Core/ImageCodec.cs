@@ -18,8 +18,7 @@ public static class ImageCodec
         var data = File.ReadAllBytes(dataFile);
         if (dict["/Filter"] != null)
             return codec.Decode(data) is { } rgb ? new DecodedImage(rgb, JsonValue.Create("/DeviceRGB")) : null;
-        if (dict["/ImageMask"]?.ToString() == "true" || dict["/Decode"] != null
-            || PdfGraph.Int(dict["/Width"]) is not { } width || PdfGraph.Int(dict["/Height"]) is not { } height
+        if (dict["/Decode"] != null || PdfGraph.Int(dict["/Width"]) is not { } width || PdfGraph.Int(dict["/Height"]) is not { } height
             || PdfGraph.Int(dict["/BitsPerComponent"]) is not (1 or 2 or 4 or 8 or 16) || Space(dict["/ColorSpace"], graph, paletteFiles) is not (> 0 and var n, var baseSpace, var palette))
             return null;
         int bits = PdfGraph.Int(dict["/BitsPerComponent"])!.Value, max = (1 << bits) - 1;

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace SlidePress.Core;
@@ -18,7 +17,7 @@ public static class Lang
     {
         if (Arabic && ArabicWords.TryGetValue(text, out var arabic)) text = arabic;
         var next = 0;
-        return Regex.Replace(text, "%[@d]", m => next < args.Length ? Convert.ToString(args[next++], CultureInfo.InvariantCulture) : m.Value);
+        return Regex.Replace(text, "%[@d]", m => next < args.Length ? args[next++].ToString() : m.Value);
     }
 
     public static string Pictures(int count) => count == 1 ? T("1 picture") : T("%d pictures", count);
