@@ -1,5 +1,4 @@
-// Stand-in for PowerPoint and Word, host programs that are not available here: their ProgIds with
-// the calls SlidePress makes, handing the work to LibreOffice and, for grayscale, Ghostscript.
+// Stand-in for PowerPoint and Word (not available here): LibreOffice, and Ghostscript for grayscale, do the work.
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
@@ -39,7 +38,7 @@ public sealed class OfficeFile(string fileName)
         }
         catch (FileNotFoundException)
         {
-            throw new COMException("Cannot convert " + fileName); // as Office fails, with a COM error
+            throw new COMException("Cannot convert " + fileName);
         }
         finally
         {
@@ -49,7 +48,6 @@ public sealed class OfficeFile(string fileName)
 
     public void Close() { }
 
-    // Their few lines of output stay out of the caller's console.
     private static void Run(string program, string arguments) =>
         Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!.WaitForExit();
 }

@@ -1,11 +1,9 @@
-// Stand-in for the maker's shared library Valnovik.Common, which is not available here: the
-// members that SlidePress calls, written from its callers.
+// Stand-in for the maker's shared library (not available here): the members SlidePress calls.
 using System.Text.Json;
 using System.Windows.Forms;
 
 namespace Valnovik.Common;
 
-// The last three values are not read here.
 public sealed record ProductInfo(string DisplayName, string Name, string Slug, string Version, string Extra, object? Option, object? Value);
 
 public sealed class SettingsStore<T>(string file) where T : new()

@@ -9,8 +9,8 @@ using Xunit;
 
 namespace SlidePress.Tests;
 
-// data/sample.pdf: photos at 600 ppi (RGB, with a soft mask, CMYK, Indexed, 16-bit gray, CalRGB, gray through
-// a form), 1-bit at 576 ppi, gray at 300, 321 and 330 ppi, a flat graphic at 150 ppi. The window needs xvfb-run.
+// sample.pdf: photos at 600 ppi (RGB, soft-masked, CMYK, Indexed, 16-bit, CalRGB, through a form), 1-bit
+// at 576, gray at 300, 321, 330, a flat graphic at 150.
 public class Tests
 {
     private static readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "slidepress-tests", Guid.NewGuid().ToString())).FullName;
@@ -26,7 +26,6 @@ public class Tests
 
     private static string Text(ConversionResult result) => Qpdf.Run([result.Outputs[0], "-"], Folder, "pdftotext").Replace("\n", "");
 
-    // Each image as "space, soft mask, width, filter", with its data.
     private static List<(string Dict, byte[] Data)> Images(string pdf, string decodeLevel = "none")
     {
         var graph = PdfGraph.Load(pdf, Folder);
@@ -119,7 +118,9 @@ public class Tests
     {
         var outputs = Convert(Data("pages.pdf"), s => { s.Format = OutputFormat.Png; s.PageRange = "1-3"; }).Outputs;
         Assert.Equal(["pages-1.png", "pages-2.png", "pages-3.png"], outputs.Select(Path.GetFileName));
-        Assert.Equal((1700, 612), (new Bitmap(outputs[0]).Width, new Bitmap(Convert(Data("sample.pdf"), s => { s.Format = OutputFormat.Png; s.ImageDpi = 72; }).Outputs.Single()).Width));
+        var png = new Bitmap(Convert(Data("sample.pdf"), s => { s.Format = OutputFormat.Png; s.ImageDpi = 72; s.TransparentBackground = true; }).Outputs.Single());
+        var tiff = new Bitmap(Convert(Data("sample.pdf"), s => { s.Format = OutputFormat.Tiff; s.TransparentBackground = true; }).Outputs[0]);
+        Assert.Equal((1700, 612, 0, 255, 0), (new Bitmap(outputs[0]).Width, png.Width, png.GetPixel(300, 300).A, png.GetPixel(3, 789).A, tiff.GetPixel(1000, 1000).A));
         Assert.Equal("Page 2\n\n\f", File.ReadAllText(Convert(Data("pages.pdf"), s => { s.Format = OutputFormat.Txt; s.PageRange = "2"; }).Outputs.Single()));
         Assert.Equal(["deck-1.jpg", "deck-2.jpg"], Convert(Data("deck.pptx"), s => s.Format = OutputFormat.Jpeg).Outputs.Select(Path.GetFileName));
     }
@@ -127,20 +128,11 @@ public class Tests
     [Theory]
     [InlineData(OutputFormat.Jpeg)]
     [InlineData(OutputFormat.Heic)]
-    public void Quality(OutputFormat format)
+    public void ImageQuality(OutputFormat format)
     {
         var files = new[] { 0.2, 0.9 }.Select(q => File.ReadAllBytes(Convert(Data("sample.pdf"), s => { s.Format = format; s.ImageQuality = q; s.ImageDpi = 50; }).Outputs[0])).ToList();
         Assert.True(files[0].Length < files[1].Length);
         if (format == OutputFormat.Heic) Assert.Equal("ftypheic", System.Text.Encoding.ASCII.GetString(files[0], 4, 8));
-    }
-
-    [Theory]
-    [InlineData(OutputFormat.Png)]
-    [InlineData(OutputFormat.Tiff)]
-    public void Transparent(OutputFormat format)
-    {
-        var page = new Bitmap(Convert(Data("sample.pdf"), s => { s.Format = format; s.TransparentBackground = true; }).Outputs[0]);
-        Assert.Equal((0, 255), (page.GetPixel(1000, 1000).A, page.GetPixel(10, 2190).A));
     }
 
     [Theory]
@@ -150,7 +142,7 @@ public class Tests
     [InlineData(2, "-f", "gif", "a.pdf")]
     [InlineData(2, "-q", "custom", "a.pdf")]
     [InlineData(2)]
-    [InlineData(1, "-o", "out", "data/pages.pdf", "data/missing.xyz")] // the others are still done
+    [InlineData(1, "-o", "out", "data/pages.pdf", "data/missing.xyz")]
     public void ExitCodes(int exitCode, params string[] args) => Assert.Equal(exitCode, Cli.Run(args));
 
     private static MainForm Open()

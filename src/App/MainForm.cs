@@ -53,7 +53,7 @@ internal sealed class MainForm : Form
     private void Relabel()
     {
         Lang.Arabic = settings.Arabic = Arabic.Checked;
-        (Text, Add.Text, Export.Text, Arabic.Text) = (Lang.AppName, Lang.T("Add files…"), Lang.T("Export"), Lang.T("Arabic interface"));
+        (Text, Add.Text, Export.Text, Arabic.Text) = (Lang.AppName, Lang.T("Add files…"), Lang.T("Export"), "العربية");
         passwordLabel.Text = Lang.T("Open password for PDF output (optional)");
         (RightToLeft, RightToLeftLayout) = (Arabic.Checked ? RightToLeft.Yes : RightToLeft.No, Arabic.Checked);
     }

@@ -2,14 +2,13 @@ using SlidePress.Core;
 
 namespace SlidePress.App;
 
-/// <summary>The Arabic of every string the window shows, the result notes included.</summary>
 internal static class WinWords
 {
     public static void Add()
     {
         foreach (var pair in new[]
         {
-            "Add files…|إضافة ملفات…", "Export|تصدير", "Arabic interface|الواجهة العربية",
+            "Add files…|إضافة ملفات…", "Export|تصدير",
             "Open password for PDF output (optional)|كلمة مرور لفتح ملف PDF الناتج (اختيارية)",
 "Add files first.|أضف ملفات أولاً.",
             "Unsupported file type: %@|نوع ملف غير مدعوم: %@", "PPTX output needs a presentation.|إخراج PPTX يتطلب عرضاً تقديمياً.",

@@ -5,13 +5,9 @@ using System.Text.RegularExpressions;
 
 namespace SlidePress.Core;
 
-public sealed class ConversionResult
+public sealed record ConversionResult(long InputBytes, long OutputBytes, List<string> Outputs, List<string> Notes)
 {
-    public long InputBytes { get; set; }
-    public long OutputBytes { get; set; }
     public double Reduction => 1 - (double)OutputBytes / InputBytes;
-    public List<string> Outputs { get; } = [];
-    public List<string> Notes { get; } = [];
 }
 
 public sealed class Converter(ExportSettings settings, IPlatform platform, string password)
@@ -30,7 +26,7 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
         var work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "slidepress-" + Guid.NewGuid())).FullName;
         var name = Path.Combine(work, Path.GetFileNameWithoutExtension(input) + settings.FileSuffix);
         var made = new List<string> { $"{name}.{settings.Format.Extension()}" };
-        var result = new ConversionResult { InputBytes = Size(input) };
+        var notes = new List<string>();
         try
         {
             if (settings.Format == OutputFormat.Pptx)
@@ -43,17 +39,16 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
                     log(Lang.T("Exporting with Office…"));
                     platform.ExportPdf(input, source = Path.Combine(work, "office.pdf"), gray);
                     // Restoring a grayscale export would bring the colour back.
-                    if (settings.RestoreOriginalImages && !gray) source = RestoreOriginals(input, source, work, result.Notes);
+                    if (settings.RestoreOriginalImages && !gray) source = RestoreOriginals(input, source, work, notes);
                 }
                 int count = int.Parse(Qpdf.Run(["--show-npages", source], work));
                 var pages = ParsePages(settings.PageRange, count);
                 if (settings.Format == OutputFormat.Pdf)
-                    CompressPdf(source, made[0], pages, work, result.Notes);
+                    CompressPdf(source, made[0], pages, work, notes);
                 else
                     made = RenderPages(source, pages ?? Enumerable.Range(0, count).ToList(), name, work);
             }
-            result.OutputBytes = made.Sum(Size);
-            result.Outputs.AddRange(made.Select(file => Place(file, input)));
+            var result = new ConversionResult(Size(input), made.Sum(Size), made.Select(file => Place(file, input)).ToList(), notes);
             if (settings.RevealWhenDone) platform.Reveal(result.Outputs[0]);
             return result;
         }
@@ -65,7 +60,6 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
 
     private static long Size(string file) => new FileInfo(file).Length;
 
-    // "1-3, 5, 8-" (1-based) -> page indices; empty means all pages (null).
     internal static List<int>? ParsePages(string range, int count)
     {
         if (range.Trim() == "") return null;
@@ -79,8 +73,7 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
         return pages.Count > 0 ? pages : throw new ConversionException(Lang.T("Invalid page range: %@", range));
     }
 
-    // Office's JPEG copy of a picture is replaced by the package's original of the same pixel size:
-    // a JPEG as it is, others packed losslessly as RGB.
+    // Office's JPEG copies give way to the package's originals of the same pixel size.
     private string RestoreOriginals(string input, string pdf, string work, List<string> notes)
     {
         var originals = new List<(PixelImage Pixels, byte[] Bytes)>();
@@ -96,7 +89,7 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
         }
         catch (InvalidDataException)
         {
-            return pdf; // not a zip package
+            return pdf; // no package
         }
         var graph = PdfGraph.Load(pdf, work);
         var updates = new JsonObject();
@@ -128,7 +121,7 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
         bool toTarget = settings.Preset == QualityPreset.TargetSize;
         long limit = (long)(settings.TargetSizeMb * 1024 * 1024);
         (string File, string Note) kept = ("", "");
-        // Target size keeps the first preset, from the best quality down, that fits; else the smallest.
+        // Target size keeps the best preset that fits, else the smallest result.
         foreach (var preset in toTarget ? QualityPresets.Named : [settings.Preset])
         {
             var policy = preset.Policy(settings);
@@ -151,7 +144,6 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
         notes.Add(kept.Note);
     }
 
-    // Page images through pdftocairo (HEIC from its PNG through heif-enc), or the pages' text.
     private List<string> RenderPages(string source, List<int> pages, string name, string work)
     {
         var numbers = pages.Select(p => (p + 1).ToString(CultureInfo.InvariantCulture)).ToList();

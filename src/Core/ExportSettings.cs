@@ -30,7 +30,7 @@ public static class OutputFormats
 {
     public static OutputFormat? FromId(string id) => FromId<OutputFormat>(id, 7);
 
-    /// <summary>As pdftocairo names its files.</summary>
+    // as pdftocairo names its files
     public static string Extension(this OutputFormat format) =>
         format switch { OutputFormat.Jpeg => "jpg", OutputFormat.Tiff => "tif", _ => Id(format) };
 

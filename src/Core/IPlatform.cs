@@ -6,7 +6,6 @@ public interface IPixelCodec
 {
     byte[]? EncodeJpeg(PixelImage image, double quality);
 
-    // RGB pixels, or null for what the codec cannot read.
     PixelImage? Decode(byte[] encoded);
 }
 

@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json.Nodes;
+using static SlidePress.Core.PdfGraph;
 
 namespace SlidePress.Core;
 
@@ -8,8 +9,8 @@ public sealed record DecodedImage(PixelImage Image, JsonNode? ColorSpace);
 public static class ImageCodec
 {
     public static string? PaletteStreamRef(JsonNode? colorSpace, PdfGraph graph) =>
-        graph.Resolve(colorSpace) is JsonArray { Count: 4 } cs && PdfGraph.Str(cs[0]) == "/Indexed"
-        && PdfGraph.Str(cs[3]) is { } lookup && PdfGraph.IsRef(lookup) && graph.StreamDict(lookup) != null ? lookup : null;
+        graph.Resolve(colorSpace) is JsonArray { Count: 4 } cs && Str(cs[0]) == "/Indexed"
+        && Str(cs[3]) is { } lookup && graph.StreamDict(lookup) != null ? lookup : null;
 
     // Null for what is left as it is: image masks, /Decode arrays, other colour spaces.
     public static DecodedImage? Decode(JsonObject dict, string dataFile, PdfGraph graph, IPixelCodec codec,
@@ -18,10 +19,10 @@ public static class ImageCodec
         var data = File.ReadAllBytes(dataFile);
         if (dict["/Filter"] != null)
             return codec.Decode(data) is { } rgb ? new DecodedImage(rgb, JsonValue.Create("/DeviceRGB")) : null;
-        if (dict["/Decode"] != null || PdfGraph.Int(dict["/Width"]) is not { } width || PdfGraph.Int(dict["/Height"]) is not { } height
-            || PdfGraph.Int(dict["/BitsPerComponent"]) is not (1 or 2 or 4 or 8 or 16) || Space(dict["/ColorSpace"], graph, paletteFiles) is not (> 0 and var n, var baseSpace, var palette))
+        if (dict["/Decode"] != null || Int(dict["/Width"]) is not { } width || Int(dict["/Height"]) is not { } height
+            || Int(dict["/BitsPerComponent"]) is not (1 or 2 or 4 or 8 or 16) || Space(dict["/ColorSpace"], graph, paletteFiles) is not (> 0 and var n, var baseSpace, var palette))
             return null;
-        int bits = PdfGraph.Int(dict["/BitsPerComponent"])!.Value, max = (1 << bits) - 1;
+        int bits = Int(dict["/BitsPerComponent"])!.Value, max = (1 << bits) - 1;
         int samples = palette == null ? n : 1, stride = (width * samples * bits + 7) / 8;
         if (data.Length < stride * height) return null;
         var pixels = new byte[width * height * n];
@@ -35,19 +36,19 @@ public static class ImageCodec
         return new DecodedImage(new PixelImage(width, height, n, pixels), baseSpace);
     }
 
-    // Components (0: not handled); an /Indexed space also gives its base and palette.
+    // Components (0: not handled); /Indexed also gives its base and palette.
     private static (int, JsonNode?, byte[]?) Space(JsonNode? node, PdfGraph graph, IReadOnlyDictionary<string, string> paletteFiles)
     {
         var array = graph.Resolve(node) as JsonArray;
-        return PdfGraph.Str(array?.FirstOrDefault() ?? graph.Resolve(node)) switch
+        return Str(array?.FirstOrDefault() ?? graph.Resolve(node)) switch
         {
             "/DeviceGray" or "/CalGray" => (1, null, null),
             "/DeviceRGB" or "/CalRGB" => (3, null, null),
             "/DeviceCMYK" => (4, null, null),
-            "/ICCBased" when PdfGraph.Int(graph.Dictionary(array![1])?["/N"]) is (1 or 3 or 4) and int n => (n, null, null),
+            "/ICCBased" when Int(graph.Dictionary(array![1])?["/N"]) is (1 or 3 or 4) and int n => (n, null, null),
             "/Indexed" when array!.Count == 4 && Space(array[1], graph, paletteFiles) is (> 0 and var n, null, _)
-                && (PdfGraph.Str(array[3]) is { } lookup && paletteFiles.TryGetValue(lookup, out var file) ? File.ReadAllBytes(file)
-                    : PdfGraph.Str(graph.Resolve(array[3])) is ['b', ':', .. var hex]
+                && (Str(array[3]) is { } lookup && paletteFiles.TryGetValue(lookup, out var file) ? File.ReadAllBytes(file)
+                    : Str(graph.Resolve(array[3])) is ['b', ':', .. var hex]
                     ? Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray() : null) is { } palette
                 => (n, array[1], palette),
             _ => (0, null, null),

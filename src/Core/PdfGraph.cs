@@ -45,7 +45,7 @@ public sealed class PdfGraph
     public static bool IsRef(string text) => Regex.IsMatch(text, @"^\d+ \d+ R$");
     public static JsonObject Copy(JsonObject dict) => (JsonObject)dict.DeepClone();
 
-    // Each stream's data in a file, decoded as far as decodeLevel goes; qpdf drops /Filter and /DecodeParms of what it decoded.
+    // qpdf drops /Filter and /DecodeParms of what it decoded.
     public Dictionary<string, (JsonObject Dict, string DataFile)> DumpStreams(
         IReadOnlyList<string> refs, string pdf, string work, string decodeLevel)
     {

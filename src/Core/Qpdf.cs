@@ -5,7 +5,7 @@ namespace SlidePress.Core;
 
 public static class Qpdf
 {
-    // Returns standard output; exit 3 only means warnings.
+    // Exit 3 only means warnings.
     public static string Run(IEnumerable<string> args, string work, string program = "qpdf")
     {
         // net48 has no ArgumentList, so each argument is quoted.

@@ -4,6 +4,6 @@ namespace SlidePress.Properties;
 
 internal static class Resources
 {
-    /// <summary>The window icon, a blank placeholder embedded in the assembly.</summary>
+    // a blank placeholder
     internal static Icon AppIcon => new(typeof(Resources).Assembly.GetManifestResourceStream("SlidePress.AppIcon.ico")!);
 }
