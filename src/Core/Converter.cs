@@ -24,7 +24,7 @@ public sealed class Converter(ExportSettings settings, IPlatform platform, strin
         if (settings.Format == OutputFormat.Pptx && !presentation)
             throw new ConversionException(Lang.T("PPTX output needs a presentation."));
         var work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "slidepress-" + Guid.NewGuid())).FullName;
-        var name = Path.Combine(work, Path.GetFileNameWithoutExtension(input) + settings.FileSuffix);
+        var name = Path.Combine(Directory.CreateDirectory(work + "/out").FullName, Path.GetFileNameWithoutExtension(input) + settings.FileSuffix);
         var made = new List<string> { $"{name}.{settings.Format.Extension()}" };
         var notes = new List<string>();
         try
