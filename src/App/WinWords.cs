@@ -10,7 +10,7 @@ internal static class WinWords
         {
             "Add files…|إضافة ملفات…", "Export|تصدير",
             "Open password for PDF output (optional)|كلمة مرور لفتح ملف PDF الناتج (اختيارية)",
-"Add files first.|أضف ملفات أولاً.",
+            "Add files first.|أضف ملفات أولاً.",
             "Unsupported file type: %@|نوع ملف غير مدعوم: %@", "PPTX output needs a presentation.|إخراج PPTX يتطلب عرضاً تقديمياً.",
             "Invalid page range: %@|نطاق صفحات غير صالح: %@", "Exporting with Office…|التصدير عبر Office…",
             "%@ restored from the originals.|%@ استُعيدت من الأصول.",
