@@ -23,7 +23,6 @@ public sealed class OfficeFile(string fileName)
     public OfficeFile PrintOptions => this;
     public int PrintColorType { get; set; } = 1; // 2: grayscale
 
-    // format: 32 (PowerPoint) or 17 (Word) PDF, 24 PowerPoint presentation
     public void SaveAs(string path, int format)
     {
         var work = Path.Combine(Path.GetTempPath(), "office-" + Guid.NewGuid());

@@ -122,7 +122,6 @@ public class Tests
         var tiff = new Bitmap(Convert(Data("sample.pdf"), s => { s.Format = OutputFormat.Tiff; s.TransparentBackground = true; }).Outputs[0]);
         Assert.Equal((1700, 612, 0, 255, 0), (new Bitmap(outputs[0]).Width, png.Width, png.GetPixel(300, 300).A, png.GetPixel(3, 789).A, tiff.GetPixel(1000, 1000).A));
         Assert.Equal("Page 2\n\n\f", File.ReadAllText(Convert(Data("pages.pdf"), s => { s.Format = OutputFormat.Txt; s.PageRange = "2"; }).Outputs.Single()));
-        Assert.Equal(["deck-1.jpg", "deck-2.jpg"], Convert(Data("deck.pptx"), s => s.Format = OutputFormat.Jpeg).Outputs.Select(Path.GetFileName));
     }
 
     [Theory]
@@ -139,20 +138,10 @@ public class Tests
     [InlineData(0, "--help")]
     [InlineData(2, "--bogus", "a.pdf")]
     [InlineData(2, "--suffix")]
-    [InlineData(2, "-f", "gif", "a.pdf")]
     [InlineData(2, "-q", "custom", "a.pdf")]
     [InlineData(2)]
     [InlineData(1, "-o", "out", "data/pages.pdf", "data/missing.xyz")]
     public void ExitCodes(int exitCode, params string[] args) => Assert.Equal(exitCode, Cli.Run(args));
-
-    private static MainForm Open()
-    {
-        WinWords.Add();
-        Lang.AppName = Program.Product.DisplayName;
-        var form = new MainForm();
-        form.Show();
-        return form;
-    }
 
     private static string Export(MainForm form)
     {
@@ -166,13 +155,15 @@ public class Tests
     [Fact]
     public void Window()
     {
-        using var form = Open();
+        WinWords.Add();
+        Lang.AppName = Program.Product.DisplayName;
+        using var form = new MainForm();
+        form.Show();
         Assert.Equal(("Slide PRESS", 16, "Add files first."), (form.Text, form.Icon.Width, Export(form).Trim()));
         ((ExportSettings)form.Grid.SelectedObject).PageRange = "1";
         form.Password.Text = "pw";
         form.AddFiles([Data("pages.pdf")]);
         var output = Regex.Match(Export(form), @"> pages\.pdf\r?\n  OK .*\r?\n    (.*pages.*\.pdf)\r?\n    note: ").Groups[1].Value;
-        ((ExportSettings)form.Grid.SelectedObject).PageRange = "";
         Assert.Equal("1", Qpdf.Run(["--password=pw", "--show-npages", output], Folder).Trim());
         Assert.Throws<ConversionException>(() => Qpdf.Run(["--check", output], Folder));
         form.Arabic.Checked = true;

@@ -20,9 +20,9 @@ public static class ImageCodec
         if (dict["/Filter"] != null)
             return codec.Decode(data) is { } rgb ? new DecodedImage(rgb, JsonValue.Create("/DeviceRGB")) : null;
         if (dict["/Decode"] != null || Int(dict["/Width"]) is not { } width || Int(dict["/Height"]) is not { } height
-            || Int(dict["/BitsPerComponent"]) is not (1 or 2 or 4 or 8 or 16) || Space(dict["/ColorSpace"], graph, paletteFiles) is not (> 0 and var n, var baseSpace, var palette))
+            || Int(dict["/BitsPerComponent"]) is not ((1 or 2 or 4 or 8 or 16) and int bits) || Space(dict["/ColorSpace"], graph, paletteFiles) is not (> 0 and var n, var baseSpace, var palette))
             return null;
-        int bits = Int(dict["/BitsPerComponent"])!.Value, max = (1 << bits) - 1;
+        int max = (1 << bits) - 1;
         int samples = palette == null ? n : 1, stride = (width * samples * bits + 7) / 8;
         if (data.Length < stride * height) return null;
         var pixels = new byte[width * height * n];
