@@ -45,6 +45,8 @@ public class Tests
         Assert.Equal(note, result.Notes.Single());
         Assert.DoesNotContain(Images(result.Outputs[0]), i => i.Dict.EndsWith("/DCTDecode"));
         if (preset != QualityPreset.High) Assert.Equal(Pixels(Data("sample.pdf")), Pixels(result.Outputs[0]));
+        if (preset == QualityPreset.Print) // each /Length is indirect
+            Assert.Equal(["/DeviceRGB64 /FlateDecode", "/DeviceRGB65 /DCTDecode"], Images(Convert(Data("jpegs.pdf"), s => s.Preset = preset).Outputs[0]).Select(i => i.Dict));
     }
 
     [Fact]

@@ -190,7 +190,7 @@ public static class PdfEngine
             if (PdfGraph.Int(d["/Width"]) is not { } w || PdfGraph.Int(d["/Height"]) is not { } h
                 || w * h < 1024) continue;
             // A measured placement wins over the page-fit estimate. An image with neither is
-            // skipped in lossless mode and encoded at native size in lossy mode.
+            // skipped in ceiling mode and encoded at native size in lossy mode.
             double? usefulPpi = placements.TryGetValue(imageRef, out double ppi) ? ppi : MaxUsefulPpi(w, h);
             switch (policy)
             {
@@ -201,6 +201,9 @@ public static class PdfEngine
                     // Near-ties are not worth the decode/encode: skip anything within 8 % of the ceiling.
                     if (usefulPpi is not { } u || u <= ceil * 1.08) continue;
                     candidates.Add((imageRef, ceil / u));
+                    break;
+                case ImagePolicy.Lossless: // exact mode: 16-bit samples would lose their low byte
+                    if (PdfGraph.Int(d["/BitsPerComponent"]) != 16) candidates.Add((imageRef, 1));
                     break;
                 case ImagePolicy.Lossy { Compression: var c }:
                     // Lossy keeps every image, even at factor 1, so those at or near the target
@@ -257,7 +260,7 @@ public static class PdfEngine
                 filter = "/FlateDecode";
             }
             if (data == null) continue;
-            int original = PdfGraph.Int(streamDict["/Length"]) ?? int.MaxValue;
+            int original = PdfGraph.Int(graph.Resolve(streamDict["/Length"])) ?? int.MaxValue;
             double threshold = downsample ? original : original * 0.9;
             // When a downsample ran, any output smaller than the original is kept. A plain
             // re-encode must save at least 10 %: an original /Length of 100000 needs under 90000
