@@ -1,6 +1,3 @@
-using System.Drawing.Drawing2D;
-using SlidePress.Properties;
-using Valnovik.Common;
 using SlidePress.Core;
 
 namespace SlidePress.App;

@@ -34,7 +34,7 @@ internal static class Cli
               --replace          replace existing files (old ones go to the Recycle Bin)
         """;
 
-    [DllImport("kernel32.dll", EntryPoint = "AttachConsole")]
+    [DllImport("kernel32.dll")]
     private static extern bool AttachConsole(int processId);
 
     public static int Run(string[] args)
@@ -191,7 +191,7 @@ internal static class Cli
                 write($"    note: {note}");
             return true;
         }
-        catch (Exception ex) when (ex is ConversionException or IOException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
+        catch (Exception ex) when (ex is ConversionException or IOException or UnauthorizedAccessException or COMException)
         {
             write($"  FAILED {ex.Message}");
             return false;

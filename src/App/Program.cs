@@ -1,7 +1,4 @@
-using System.Security.Cryptography;
 using Valnovik.Common;
-using SlidePress.Properties;
-using Microsoft.Win32;
 using SlidePress.Core;
 
 namespace SlidePress.App;
