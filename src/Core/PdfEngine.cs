@@ -43,8 +43,6 @@ public static class PdfEngine
                     return Lang.T("Pictures and vector content left untouched.");
                 case ImagePolicy.Lossless lossless:
                     if (Total == 0) return Lang.T("No pictures; vector content untouched.");
-                    // Exact mode has no ceiling, so nothing can be "downsampled" or "kept as
-                    // smaller original".
                     if (lossless.MaxPpi is not { } ppi)
                         // Exact mode: no placement numbers needed, nothing could be "downsampled" or "kept
                         // as smaller original" — every picture's pixels are preserved by construction and
@@ -52,10 +50,8 @@ public static class PdfEngine
                         return Total == 1
                             ? Lang.T("The picture is pixel-identical; lossless packing only.")
                             : Lang.T("All %d pictures pixel-identical; lossless packing only.", Total);
-                    // These are the pictures reported as resized or kept; the rest are counted as
-                    // untouched.
-                    int noted = Downsampled + KeptSmallerOriginal;
-                    int loweredOnly = Total - noted;
+                    // The pictures neither resized nor kept are counted as untouched.
+                    int untouched = Total - Downsampled - KeptSmallerOriginal;
                     var details = new List<string>();
                     if (Downsampled > 0)
                         details.Add(Lang.T("%@ resized to %d ppi without JPEG",
@@ -63,17 +59,17 @@ public static class PdfEngine
                     if (KeptSmallerOriginal > 0)
                         details.Add(Lang.T("%@ above %d ppi kept as-is (lossless resizing would be larger)",
                             Lang.Pictures(KeptSmallerOriginal), (int)ppi));
-                    if (loweredOnly > 0)
-                        details.Add(Lang.T("%@ untouched", Lang.Pictures(loweredOnly)));
+                    if (untouched > 0)
+                        details.Add(Lang.T("%@ untouched", Lang.Pictures(untouched)));
                     return Lang.T("%@. Vectors untouched.", string.Join(Lang.ListComma, details));
                 default:
                     // Under Lossy, KeptSmallerOriginal is never counted, so pictures that did not
                     // shrink enough land in "left as-is".
-                    int loweredOnlyLossy = Total - Downsampled - Reencoded;
+                    int leftAsIs = Total - Downsampled - Reencoded;
                     var lossyDetails = new List<string>();
                     if (Downsampled > 0) lossyDetails.Add(Lang.T("%@ downsampled", Lang.Pictures(Downsampled)));
                     if (Reencoded > 0) lossyDetails.Add(Lang.T("%@ re-encoded", Lang.Pictures(Reencoded)));
-                    if (loweredOnlyLossy > 0) lossyDetails.Add(Lang.T("%@ left as-is", Lang.Pictures(loweredOnlyLossy)));
+                    if (leftAsIs > 0) lossyDetails.Add(Lang.T("%@ left as-is", Lang.Pictures(leftAsIs)));
                     return Lang.T("%@. Vectors untouched.", lossyDetails.Count == 0
                         ? Lang.T("No pictures")
                         : string.Join(Lang.ListComma, lossyDetails));
@@ -165,14 +161,14 @@ public static class PdfEngine
 
         // Images used as /SMask or /Mask are collected so they are never turned into JPEG; they
         // stay on the lossless branch below.
-        var smaskRefs = new HashSet<string>();
+        var maskRefs = new HashSet<string>();
         foreach (string imageRef in imageRefs)
             if (graph.StreamDict(imageRef) is { } d)
                 foreach (string key in (ReadOnlySpan<string>)["/SMask", "/Mask"])
                     if (PdfGraph.Str(d[key]) is { } refText && PdfGraph.IsRef(refText))
-                        smaskRefs.Add(refText);
+                        maskRefs.Add(refText);
 
-        Dictionary<string, double>? placements = null;
+        Dictionary<string, double> placements;
         // Without placements, every image falls back to the page-fit estimate.
         try { placements = Placement.Scan(graph, pdf, work); } // best-effort: unreadable streams scan as none seen
         catch (ConversionException) { placements = new Dictionary<string, double>(); }
@@ -223,12 +219,12 @@ public static class PdfEngine
             .Where(x => x != null).Select(x => x!).Distinct().ToList();
         // One dump call covers all candidates and palettes together.
         var dumped = graph.DumpStreams(candidates.Select(p => p.Ref).Concat(paletteRefs).ToList(), pdf, work, "all");
-        var paletteBytesByRef = paletteRefs.Where(dumped.ContainsKey).ToDictionary(x => x, x => dumped[x].DataFile);
+        var paletteFiles = paletteRefs.Where(dumped.ContainsKey).ToDictionary(x => x, x => dumped[x].DataFile);
         foreach (var (imageRef, ppiScale) in candidates)
         {
             if (graph.StreamDict(imageRef) is not { } streamDict
                 || !dumped.TryGetValue(imageRef, out var item)) continue;
-            var decoded = ImageCodec.Decode(item.Dict, item.DataFile, graph, codec, paletteBytesByRef);
+            var decoded = ImageCodec.Decode(item.Dict, item.DataFile, graph, codec, paletteFiles);
             if (decoded == null) continue;
             PixelImage pixels = decoded.Image;
             // Factors within 0.1 % of 1 count as no downsample, so rounding noise never triggers a
@@ -247,7 +243,7 @@ public static class PdfEngine
             // Soft masks and pictures that look like flat graphics fall back to Flate even under a
             // lossy policy. Four-component (CMYK) pixels go through CmykJpeg instead of the codec.
             if (policy is ImagePolicy.Lossy { Compression: var compression }
-                && !smaskRefs.Contains(imageRef) && !ImageCodec.LooksLikeGraphic(pixels))
+                && !maskRefs.Contains(imageRef) && !ImageCodec.LooksLikeGraphic(pixels))
             {
                 data = pixels.Components == 4
                     ? CmykJpeg.Encode(pixels, compression.Quality)
