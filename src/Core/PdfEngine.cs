@@ -44,9 +44,9 @@ public static class PdfEngine
                 case ImagePolicy.Lossless lossless:
                     if (Total == 0) return Lang.T("No pictures; vector content untouched.");
                     if (lossless.MaxPpi is not { } ppi)
-                        // Exact mode: no placement numbers needed, nothing could be "downsampled" or "kept
-                        // as smaller original" — every picture's pixels are preserved by construction and
-                        // the only outcomes are repacked or written back unchanged.
+                        // Exact mode: no placement numbers needed, nothing is downsampled — every picture's
+                        // pixels are preserved by construction and the only outcomes are repacked or
+                        // written back unchanged.
                         return Total == 1
                             ? Lang.T("The picture is pixel-identical; lossless packing only.")
                             : Lang.T("All %d pictures pixel-identical; lossless packing only.", Total);
